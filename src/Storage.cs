@@ -1,0 +1,103 @@
+using System.IO;
+using System.Text.Json.Nodes;
+
+namespace MKCrosshair;
+
+internal static class Storage
+{
+    /// <summary>
+    /// A non-empty MKC_DATA_DIR overrides the AppData folder; an empty value counts as unset.
+    /// </summary>
+    public static readonly string Dir =
+        Environment.GetEnvironmentVariable("MKC_DATA_DIR") is { Length: > 0 } env
+            ? env
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CALNELIA Crosshair");
+    private static string File => Path.Combine(Dir, "config.json");
+    public static string ErrorLog => Path.Combine(Dir, "error.log");
+
+    public static AppConfig Load()
+    {
+        AppConfig? cfg = null;
+        try
+        {
+            if (System.IO.File.Exists(File)) cfg = System.Text.Json.JsonSerializer.Deserialize<AppConfig>(System.IO.File.ReadAllText(File), Json.Options);
+        }
+        catch (Exception ex) { Log("config.json unreadable, starting fresh", ex); try { System.IO.File.Copy(File, File + ".broken", true); } catch { } }
+        cfg ??= new AppConfig();
+
+        // The flag is set before importing, so the old app is scanned once only, even if nothing
+        // was found or the import failed.
+        if (!cfg.ImportedOldProfiles)
+        {
+            cfg.ImportedOldProfiles = true;
+            var old = ImportOldApp();
+            if (old.Count > 0) { cfg.Profiles.AddRange(old); OldImportCount = old.Count; }
+        }
+        // Profiles that fail cleaning, such as one with no crosshairs, are dropped one by one
+        // rather than failing the whole load.
+        cfg.Profiles = cfg.Profiles.Select(p => { try { return ProfileFormat.Clean(p); } catch { return null; } }).Where(p => p != null).Cast<Profile>().ToList();
+        if (cfg.Profiles.Count == 0) cfg.Profiles.Add(DefaultProfile());
+        cfg.ActiveProfile = Math.Clamp(cfg.ActiveProfile, 0, cfg.Profiles.Count - 1);
+        // This clamp relies on Clean having left every profile with at least one slot; an empty
+        // one would give an upper bound of -1.
+        cfg.ActiveSlot = Math.Clamp(cfg.ActiveSlot, 0, cfg.Profiles[cfg.ActiveProfile].Slots.Count - 1);
+        return cfg;
+    }
+
+    public static int OldImportCount { get; private set; }
+
+    public static void Save(AppConfig cfg)
+    {
+        Directory.CreateDirectory(Dir);
+        // Writing to a temp file and then moving it over the config means a crash mid-write never
+        // leaves a half-written config.json.
+        string tmp = File + ".tmp";
+        System.IO.File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(cfg, Json.Options));
+        System.IO.File.Move(tmp, File, true);
+    }
+
+    /// <summary>The very first profile, matching what the old app shows out of the box.</summary>
+    public static Profile DefaultProfile()
+    {
+        // Built as an old-format profile so the defaults go through the same conversion path as
+        // real imports.
+        var old = new JsonObject
+        {
+            ["active_slots"] = new JsonArray(1, 2, 3, 4, 5),
+            ["keybinds"] = new JsonObject { ["1"] = "1", ["2"] = "2", ["3"] = "3", ["4"] = "4", ["5"] = "5" },
+            ["color"] = "#00ff00", ["images"] = new JsonObject(),
+        };
+        var p = ProfileFormat.FromV1Data("Default", old);
+        // Slots 0–4 exist because all five presets always convert.
+        p.Slots[0].Name = "Cross"; p.Slots[1].Name = "Gap cross"; p.Slots[2].Name = "Dot"; p.Slots[3].Name = "Circle"; p.Slots[4].Name = "X";
+        return p;
+    }
+
+    private static List<Profile> ImportOldApp()
+    {
+        var candidates = new[]
+        {
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Misano Studios", "CALNELIA Crosshair", "mk_config.json"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Misano Studios", "CALNELIA Crosshair", "mk_config.json"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "CALNELIA APPS", "CALNELIA CrossHair", "mk_config.json"),
+            Path.Combine(AppContext.BaseDirectory, "mk_config.json"),
+        }.Where(System.IO.File.Exists).OrderByDescending(System.IO.File.GetLastWriteTimeUtc).FirstOrDefault();
+        var list = new List<Profile>();
+        if (candidates == null) return list;
+        try
+        {
+            var profs = (System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(candidates))?["profiles"] as JsonObject) ?? [];
+            foreach (var (name, data) in profs)
+                try { if (data != null) list.Add(ProfileFormat.FromV1Data(name, data)); } catch (Exception e) { Log($"old profile '{name}' skipped", e); }
+        }
+        catch (Exception e) { Log("old mk_config.json unreadable", e); }
+        return list;
+    }
+
+    public static void Log(string what, Exception? e = null)
+    {
+        // Logging swallows its own errors so a failing disk write can't crash its caller.
+        try { Directory.CreateDirectory(Dir); System.IO.File.AppendAllText(ErrorLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {what}{(e == null ? "" : $": {e}")}\n"); }
+        catch { }
+    }
+}
