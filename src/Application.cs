@@ -1,12 +1,160 @@
 using System.IO;
+using System.IO.Pipes;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Windows;
+using WForms = System.Windows.Forms;
 
 namespace MKCrosshair;
+
+/// <summary>
+/// The program's start: the hidden self-test, one running instance that later starts hand their
+/// links and files to, the tray icon, and the main window.
+/// </summary>
+public partial class App
+{
+    /// <summary>Per user, so that another user's running instance is never handed a start.</summary>
+    static readonly string PipeName = "MKCrosshair.Start." + Environment.UserName;
+
+    /// <summary>Held while this instance runs, so that a later start knows to hand on.</summary>
+    Mutex? running;
+    Engine? engine;
+    MainWindow? main;
+    WForms.NotifyIcon? tray;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var args = e.Args;
+        if (args.Length >= 2 && args[0] == "--selftest")
+        {
+            SelfTest.Run(args[1], args.Length > 2 ? args[2] : null);
+            Shutdown();
+            return;
+        }
+
+        running = new Mutex(true, PipeName, out bool first);
+        if (!first)
+        {
+            HandOn(args);
+            Shutdown();
+            return;
+        }
+
+        var cfg = Storage.Load();
+        Integration.Register();
+        engine = new Engine(cfg);
+
+        var menu = new WForms.ContextMenuStrip();
+        menu.Items.Add("Open", null, (_, _) => ShowMain());
+        menu.Items.Add("Exit", null, (_, _) => Shutdown());
+        tray = new WForms.NotifyIcon
+        {
+            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Integration.ExePath),
+            Text = typeof(App).Assembly.GetName().Name,
+            ContextMenuStrip = menu,
+            Visible = true,
+        };
+        tray.DoubleClick += (_, _) => ShowMain();
+
+        Open(args);
+        if (Storage.OldImportCount > 0)
+            main?.Toast($"Imported {Storage.OldImportCount} profile{(Storage.OldImportCount == 1 ? "" : "s")} from the old app.");
+        Listen();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // Saves a pending change, takes the overlay and hooks down, and takes the icon off the tray.
+        engine?.Dispose();
+        tray?.Dispose();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Shows the main window, unless Windows started the program at sign-in ("--hidden") and it
+    /// is set to start hidden, then adds every link or file among the arguments.
+    /// </summary>
+    void Open(string[] args)
+    {
+        if (!(args.Contains("--hidden") && engine!.Cfg.StartHidden)) ShowMain();
+        foreach (var arg in args.Where(a => a != "--hidden")) Add(arg);
+    }
+
+    /// <summary>Adds a profile from a mkcrosshair:// link (its last path segment is the id) or a .mkc file.</summary>
+    async void Add(string arg)
+    {
+        bool link = arg.StartsWith("mkcrosshair:", StringComparison.OrdinalIgnoreCase);
+        try
+        {
+            var p = engine!.AddProfile(link
+                ? await Website.Download(arg.TrimEnd('/').Split('/')[^1])
+                : ProfileFormat.Parse(File.ReadAllText(arg)));
+            var w = ShowMain();
+            w.Reload();
+            w.Toast($"Added “{p.Name}” and switched to it.");
+        }
+        catch (Exception ex)
+        {
+            ShowMain().Toast(ex is InvalidDataException ? ex.Message
+                : link ? "That crosshair couldn't be downloaded." : "That file couldn't be opened.", bad: true);
+        }
+    }
+
+    /// <summary>Shows the main window, making a new one when the last one was closed.</summary>
+    MainWindow ShowMain()
+    {
+        if (main == null)
+        {
+            var w = new MainWindow(engine!);
+            // Closing the window leaves the crosshair running in the tray.
+            w.Closed += (_, _) => main = null;
+            main = w;
+        }
+        main.Show();
+        if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal;
+        main.Activate();
+        return main;
+    }
+
+    /// <summary>Hands this start's arguments, one a line, to the running instance.</summary>
+    static void HandOn(string[] args)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            pipe.Connect(3000);
+            using var writer = new StreamWriter(pipe);
+            foreach (var arg in args) writer.WriteLine(arg);
+        }
+        catch (Exception ex) { Storage.Log("handing the start to the running instance failed", ex); }
+    }
+
+    /// <summary>
+    /// Takes what later starts hand on. The awaits come back on the UI thread, so each start is
+    /// handled there.
+    /// </summary>
+    async void Listen()
+    {
+        while (true)
+        {
+            try
+            {
+                using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                using var reader = new StreamReader(pipe);
+                var args = new List<string>();
+                while (await reader.ReadLineAsync() is { } line) args.Add(line);
+                Open(args.ToArray());
+            }
+            catch (IOException ex) { Storage.Log("a later start couldn't be read", ex); }
+        }
+    }
+}
 
 /// Registry wiring: the mkcrosshair:// protocol, import-on-double-click, start with Windows.
 static class Integration

@@ -107,8 +107,8 @@ internal static class SelfTest
             // 6) engine gating: crosshair shows only while the selected app is in front
             {
                 var cfg = new AppConfig { Profiles = { Storage.DefaultProfile() }, ShowIn = "selected", Targets = { "game.exe" }, Enabled = true };
-                // Polling is off, so the foreground app only changes through SimulateForeground
-                // and the results stay deterministic.
+                // Saving is off, so the self-test never writes the user's config; the foreground app
+                // is set through SimulateForeground, though a real window switch still reaches it.
                 using var eng = new EngineForTest(cfg, enabled: true);
                 var e = eng.Engine;
                 e.SimulateForeground("game.exe");
@@ -131,7 +131,7 @@ internal static class SelfTest
                 Ok(e.Showing, "All apps → shows everywhere");
                 // While this app itself is in front, keys typed into it must not count as hotkeys;
                 // slot 2 from earlier must remain.
-                e.SimulateForeground("mk crosshair.exe");
+                e.SimulateForeground(Path.GetFileName(Integration.ExePath).ToLowerInvariant());
                 e.OnKey("1");
                 Ok(cfg.ActiveSlot == 2, "typing in CALNELIA Crosshair itself doesn't switch crosshairs");
             }
@@ -238,7 +238,7 @@ internal static class SelfTest
         public Engine Engine { get; }
         public EngineForTest(AppConfig cfg, bool enabled = false)
         {
-            Engine = new Engine(cfg, startPolling: false);
+            Engine = new Engine(cfg, persist: false);
             Engine.SetEnabled(enabled);
         }
         public void Dispose() => Engine.Dispose();

@@ -101,3 +101,30 @@ internal static class Storage
         catch { }
     }
 }
+
+/// <summary>The settings, as kept in config.json.</summary>
+public sealed class AppConfig
+{
+    public List<Profile> Profiles { get; set; } = [];
+    public int ActiveProfile { get; set; }
+    public int ActiveSlot { get; set; }
+    /// <summary>Set once the old app's profiles have been looked for, so they are imported once.</summary>
+    public bool ImportedOldProfiles { get; set; }
+    public bool Enabled { get; set; } = true;
+    /// <summary>"all", or "selected" for only the apps in Targets.</summary>
+    public string ShowIn { get; set; } = "all";
+    /// <summary>Lower-case exe names, such as "game.exe".</summary>
+    public List<string> Targets { get; set; } = [];
+    /// <summary>The friendly name each target was chosen under.</summary>
+    public Dictionary<string, string> TargetNames { get; set; } = [];
+    /// <summary>
+    /// The on/off key. A cleared key is written as null, so that it isn't read back as the
+    /// default.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.Never)]
+    public string? ToggleKey { get; set; } = "f8";
+    public int OffsetX { get; set; }
+    public int OffsetY { get; set; }
+    public bool StartWithWindows { get; set; }
+    public bool StartHidden { get; set; }
+}

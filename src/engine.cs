@@ -281,3 +281,70 @@ internal static class Keys
 
     public static string Display(string key) => string.IsNullOrEmpty(key) ? "—" : key.ToUpperInvariant();
 }
+
+/// <summary>The crosshair's window: borderless, layered, click-through, never activated, topmost,
+/// and kept off the taskbar and Alt-Tab. Its pixels come from UpdateLayeredWindow, with per-pixel
+/// alpha, so the crosshair's see-through parts let the game show.</summary>
+internal sealed class OverlayForm : WForms.Form
+{
+    public OverlayForm()
+    {
+        FormBorderStyle = WForms.FormBorderStyle.None;
+        ShowInTaskbar = false;
+        StartPosition = WForms.FormStartPosition.Manual;
+    }
+
+    protected override WForms.CreateParams CreateParams
+    {
+        get
+        {
+            var cp = base.CreateParams;
+            cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TRANSPARENT | Native.WS_EX_NOACTIVATE
+                        | Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW;
+            return cp;
+        }
+    }
+
+    protected override bool ShowWithoutActivation => true;
+
+    /// <summary>Puts the bitmap on screen pixel for pixel, its top-left corner at (x, y); the window
+    /// takes exactly its size. The bitmap must be premultiplied BGRA (Pbgra32), which is what
+    /// UpdateLayeredWindow blends.</summary>
+    public void PaintBitmap(BitmapSource bmp, int x, int y)
+    {
+        int w = bmp.PixelWidth, h = bmp.PixelHeight;
+        // A negative height makes the DIB top-down, the row order that CopyPixels writes.
+        var header = new Native.BITMAPINFOHEADER
+        {
+            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(), biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32,
+        };
+        nint screen = Native.GetDC(IntPtr.Zero);
+        nint mem = Native.CreateCompatibleDC(screen);
+        nint dib = Native.CreateDIBSection(mem, ref header, 0, out var bits, IntPtr.Zero, 0);
+        nint old = Native.SelectObject(mem, dib);
+        try
+        {
+            bmp.CopyPixels(Int32Rect.Empty, bits, w * h * 4, w * 4);
+            var pos = new Native.POINT { X = x, Y = y };
+            var size = new Native.SIZE { Width = w, Height = h };
+            var origin = new Native.POINT();
+            // AC_SRC_OVER (0) with AC_SRC_ALPHA (1): each pixel's own alpha, at full strength.
+            var blend = new Native.BLENDFUNCTION { BlendOp = 0, SourceConstantAlpha = 255, AlphaFormat = 1 };
+            Native.UpdateLayeredWindow(Handle, screen, ref pos, ref size, mem, ref origin, 0, ref blend, Native.ULW_ALPHA);
+        }
+        finally
+        {
+            Native.SelectObject(mem, old);
+            Native.DeleteObject(dib);
+            Native.DeleteDC(mem);
+            Native.ReleaseDC(IntPtr.Zero, screen);
+        }
+    }
+
+    /// <summary>Shows the window above every other topmost one, without taking the focus.</summary>
+    public void ShowNoActivate() =>
+        Native.SetWindowPos(Handle, Native.HWND_TOPMOST, 0, 0, 0, 0,
+            Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
+
+    public void HideNow() => Native.ShowWindow(Handle, Native.SW_HIDE);
+}
