@@ -305,8 +305,6 @@ internal sealed class OverlayForm : WForms.Form
         }
     }
 
-    protected override bool ShowWithoutActivation => true;
-
     /// <summary>Puts the bitmap on screen pixel for pixel, its top-left corner at (x, y); the window
     /// takes exactly its size. The bitmap must be premultiplied BGRA (Pbgra32), which is what
     /// UpdateLayeredWindow blends.</summary>
