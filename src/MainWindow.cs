@@ -41,12 +41,13 @@ namespace MKCrosshair
             toastTimer.Tick += (_, _) => { toastTimer.Stop(); FadeToast(); };
             // Engine changes can be raised off the UI thread, such as from hotkeys, so the refresh
             // is queued on the dispatcher.
-            engine.Changed += () => Dispatcher.BeginInvoke(new Action(RefreshLive));
+            Action changed = () => Dispatcher.BeginInvoke(new Action(RefreshLive));
+            engine.Changed += changed;
 
             VersionRun.Text = "  ·  version " + (typeof(App).Assembly.GetName().Version?.ToString(3));
-            // Clears any pending key capture so a key pressed after closing doesn't call into this
-            // closed window.
-            Closed += (_, _) => engine.CaptureKey = null;
+            // Clears any pending key capture and stops the refreshes so a key pressed or a change
+            // made after closing doesn't call into this closed window or keep it alive.
+            Closed += (_, _) => { engine.CaptureKey = null; engine.Changed -= changed; };
             Reload();
         }
 
@@ -676,7 +677,8 @@ namespace MKCrosshair
         {
             var dlg = new SaveFileDialog { Filter = "CALNELIA Crosshair profile (*.mkc)|*.mkc", FileName = SafeName(engine.Profile.Name) + ".mkc", Title = "Export this profile" };
             if (dlg.ShowDialog(this) != true) return;
-            File.WriteAllText(dlg.FileName, ProfileFormat.Serialize(engine.Profile));
+            try { File.WriteAllText(dlg.FileName, ProfileFormat.Serialize(engine.Profile)); }
+            catch (Exception exn) when (exn is IOException or UnauthorizedAccessException) { Toast("That file couldn't be saved.", true); return; }
             Toast("Saved! Send the .mkc file to friends, or upload it to crosshair-share.example.");
         }
 

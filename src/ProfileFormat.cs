@@ -29,16 +29,22 @@ public static class ProfileFormat
         try { root = JsonNode.Parse(text)!; }
         catch { throw new InvalidDataException("That file isn't a crosshair profile (.mkc)."); }
 
-        // A missing "type" gives null here, which falls through to the rejection below rather than
-        // throwing.
-        var type = (string?)root?["type"];
-        // Files saved by the old app carry "mk_full_profile" and are converted instead of
-        // deserialized.
-        if (type == "mk_full_profile") return FromV1(root!);
-        if (type != "mk_crosshair_profile") throw new InvalidDataException("That file isn't an CALNELIA Crosshair profile (.mkc).");
-        // The JSON literal null deserializes to null, which is reported as an empty profile.
-        var p = root!.Deserialize<Profile>(Json.Options) ?? throw new InvalidDataException("That profile is empty.");
-        return Clean(p);
+        // JSON of the wrong shape (an array, a field of the wrong type, an old profile missing a
+        // part) fails below with other exceptions, which become the same InvalidDataException.
+        try
+        {
+            // A missing "type" gives null here, which falls through to the rejection below rather than
+            // throwing.
+            var type = (string?)root?["type"];
+            // Files saved by the old app carry "mk_full_profile" and are converted instead of
+            // deserialized.
+            if (type == "mk_full_profile") return FromV1(root!);
+            if (type != "mk_crosshair_profile") throw new InvalidDataException("That file isn't an CALNELIA Crosshair profile (.mkc).");
+            // The JSON literal null deserializes to null, which is reported as an empty profile.
+            var p = root!.Deserialize<Profile>(Json.Options) ?? throw new InvalidDataException("That profile is empty.");
+            return Clean(p);
+        }
+        catch (Exception e) when (e is not InvalidDataException) { throw new InvalidDataException("That file isn't a crosshair profile (.mkc).", e); }
     }
 
     /// <summary>Makes a profile safe & sane: known shapes, clamped numbers, at most 15 crosshairs.

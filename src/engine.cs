@@ -202,8 +202,8 @@ internal sealed class KeyboardHook : IDisposable
 
     void Run()
     {
-        // Stored so Dispose can post WM_QUIT to this thread; before it is set Dispose does
-        // nothing.
+        // Stored so Dispose can post WM_QUIT to this thread; until it is set, and the thread has a
+        // message queue, the post fails and Dispose tries again.
         threadId = Native.GetCurrentThreadId();
         proc = Callback; // keep the delegate alive so the GC cannot collect it while the hook uses it
         // A low-level hook is called on the thread that installed it, which therefore must keep
@@ -237,7 +237,7 @@ internal sealed class KeyboardHook : IDisposable
 
     public void Dispose()
     {
-        if (threadId != 0) Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+        while (thread.IsAlive && !Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero)) Thread.Sleep(1);
     }
 }
 

@@ -33,6 +33,8 @@ public class ProfileFormatTests
     [InlineData("{\"type\":\"something_else\"}")]
     [InlineData("null")]
     [InlineData("{\"type\":\"mk_crosshair_profile\",\"name\":\"Empty\",\"slots\":[]}")]
+    [InlineData("[{\"type\":\"mk_crosshair_profile\"}]")]
+    [InlineData("{\"type\":\"mk_crosshair_profile\",\"name\":\"Wrong\",\"slots\":\"none\"}")]
     public void ParseRefusesWhatIsNotAUsableProfile(string text) =>
         Assert.Throws<InvalidDataException>(() => ProfileFormat.Parse(text));
 
