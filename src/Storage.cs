@@ -1,5 +1,7 @@
 using System.IO;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace MKCrosshair;
 
@@ -12,7 +14,7 @@ internal static class Storage
         Environment.GetEnvironmentVariable("MKC_DATA_DIR") is { Length: > 0 } env
             ? env
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CALNELIA Crosshair");
-    private static string File => Path.Combine(Dir, "config.json");
+    private static string ConfigFile => Path.Combine(Dir, "config.json");
     public static string ErrorLog => Path.Combine(Dir, "error.log");
 
     public static AppConfig Load()
@@ -20,9 +22,9 @@ internal static class Storage
         AppConfig? cfg = null;
         try
         {
-            if (System.IO.File.Exists(File)) cfg = System.Text.Json.JsonSerializer.Deserialize<AppConfig>(System.IO.File.ReadAllText(File), Json.Options);
+            if (File.Exists(ConfigFile)) cfg = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigFile), Json.Options);
         }
-        catch (Exception ex) { Log("config.json unreadable, starting fresh", ex); try { System.IO.File.Copy(File, File + ".broken", true); } catch { } }
+        catch (Exception ex) { Log("config.json unreadable, starting fresh", ex); try { File.Copy(ConfigFile, ConfigFile + ".broken", true); } catch { } }
         cfg ??= new AppConfig();
 
         // The flag is set before importing, so the old app is scanned once only, even if nothing
@@ -51,9 +53,9 @@ internal static class Storage
         Directory.CreateDirectory(Dir);
         // Writing to a temp file and then moving it over the config means a crash mid-write never
         // leaves a half-written config.json.
-        string tmp = File + ".tmp";
-        System.IO.File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(cfg, Json.Options));
-        System.IO.File.Move(tmp, File, true);
+        string tmp = ConfigFile + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(cfg, Json.Options));
+        File.Move(tmp, ConfigFile, true);
     }
 
     /// <summary>The very first profile, matching what the old app shows out of the box.</summary>
@@ -75,18 +77,18 @@ internal static class Storage
 
     private static List<Profile> ImportOldApp()
     {
-        var candidates = new[]
+        var oldConfig = new[]
         {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Misano Studios", "CALNELIA Crosshair", "mk_config.json"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Misano Studios", "CALNELIA Crosshair", "mk_config.json"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "CALNELIA APPS", "CALNELIA CrossHair", "mk_config.json"),
             Path.Combine(AppContext.BaseDirectory, "mk_config.json"),
-        }.Where(System.IO.File.Exists).OrderByDescending(System.IO.File.GetLastWriteTimeUtc).FirstOrDefault();
+        }.Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
         var list = new List<Profile>();
-        if (candidates == null) return list;
+        if (oldConfig == null) return list;
         try
         {
-            var profs = (System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(candidates))?["profiles"] as JsonObject) ?? [];
+            var profs = (JsonNode.Parse(File.ReadAllText(oldConfig))?["profiles"] as JsonObject) ?? [];
             foreach (var (name, data) in profs)
                 try { if (data != null) list.Add(ProfileFormat.FromV1Data(name, data)); } catch (Exception e) { Log($"old profile '{name}' skipped", e); }
         }
@@ -97,7 +99,7 @@ internal static class Storage
     public static void Log(string what, Exception? e = null)
     {
         // Logging swallows its own errors so a failing disk write can't crash its caller.
-        try { Directory.CreateDirectory(Dir); System.IO.File.AppendAllText(ErrorLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {what}{(e == null ? "" : $": {e}")}\n"); }
+        try { Directory.CreateDirectory(Dir); File.AppendAllText(ErrorLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {what}{(e == null ? "" : $": {e}")}\n"); }
         catch { }
     }
 }
@@ -121,7 +123,7 @@ public sealed class AppConfig
     /// The on/off key. A cleared key is written as null, so that it isn't read back as the
     /// default.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.Never)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
     public string? ToggleKey { get; set; } = "f8";
     public int OffsetX { get; set; }
     public int OffsetY { get; set; }
