@@ -143,7 +143,7 @@ namespace MKCrosshair
                 var body = new DockPanel();
 
                 // A small preview of the crosshair
-                var img = new System.Windows.Controls.Image
+                var img = new Image
                 {
                     Source = CrosshairRenderer.Preview(slot, 44),
                     Width = 44, Height = 44, Stretch = Stretch.None,
@@ -166,7 +166,7 @@ namespace MKCrosshair
                     {
                         Text = Keys.Display(slot.Key), FontSize = 11, FontWeight = FontWeights.Bold,
                         Foreground = (Brush)FindResource("Muted"),
-                        FontFamily = new System.Windows.Media.FontFamily("Consolas"),
+                        FontFamily = new FontFamily("Consolas"),
                     },
                 };
                 DockPanel.SetDock(key, Dock.Right);
@@ -189,7 +189,7 @@ namespace MKCrosshair
                 var button = new Button
                 {
                     Content = body, Padding = new Thickness(8), Margin = new Thickness(0, 0, 0, 6),
-                    HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Stretch,
                     Style = (Style)FindResource("Ghost"),
                     BorderBrush = (Brush)FindResource(active ? "Accent" : "Line"),
                     Background = (Brush)FindResource(active ? "AccentSoft" : "Panel"),
@@ -294,7 +294,7 @@ namespace MKCrosshair
             {
                 Designer.Children.Add(Section("Picture crosshair"));
                 Designer.Children.Add(Muted("This crosshair is a picture, shown at its real size (max 200×200). Parts that are see-through in the picture stay see-through on screen."));
-                var replace = new Button { Content = "Replace picture…", Style = (Style)FindResource("Btn"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
+                var replace = new Button { Content = "Replace picture…", Style = (Style)FindResource("Btn"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
                 replace.Click += (_, _) =>
                 {
                     var png = PickPicture();
@@ -339,7 +339,7 @@ namespace MKCrosshair
             // Rotation
             Designer.Children.Add(Section("Rotation"));
             Designer.Children.Add(SliderRow("Angle", 0, 90, 1, () => d.Rotation, v => d.Rotation = v, v => $"{v:0}°"));
-            var quick = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+            var quick = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
             foreach (var (label, angle) in new[] { ("＋  Straight", 0.0), ("✕  Diagonal", 45.0) })
             {
                 var b = new Button { Content = label, Style = (Style)FindResource("Small"), Margin = new Thickness(0, 0, 6, 0) };
@@ -389,7 +389,7 @@ namespace MKCrosshair
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(52) });
 
             var text = new TextBlock { Text = label, Foreground = (Brush)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
-            var value = new TextBlock { Text = fmt(get()), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            var value = new TextBlock { Text = fmt(get()), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, FontFamily = new FontFamily("Consolas") };
             var slider = new Slider { Minimum = min, Maximum = max, Value = get(), SmallChange = step, LargeChange = step * 5, TickFrequency = step, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
             // Values are rounded to 2 decimals to keep floating-point drift out of the saved
             // config. The list is not rebuilt on every tick, which would be heavy while dragging;
@@ -425,7 +425,7 @@ namespace MKCrosshair
         private FrameworkElement ColorRow(Func<string> get, Action<string> set, string[]? swatches = null)
         {
             var panel = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
-            var hex = new TextBox { Text = get(), Width = 100, MaxLength = 7, Margin = new Thickness(6, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            var hex = new TextBox { Text = get(), Width = 100, MaxLength = 7, Margin = new Thickness(6, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center, FontFamily = new FontFamily("Consolas") };
 
             foreach (var c in swatches ?? Swatches)
             {
@@ -434,7 +434,7 @@ namespace MKCrosshair
                 bool on = string.Equals(c, get(), StringComparison.OrdinalIgnoreCase);
                 var sw = new Button
                 {
-                    Width = 26, Height = 26, Margin = new Thickness(0, 0, 6, 6), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = c,
+                    Width = 26, Height = 26, Margin = new Thickness(0, 0, 6, 6), Cursor = Cursors.Hand, ToolTip = c,
                     Template = SwatchTemplate(Hex.ToColor(c), on),
                 };
                 sw.Click += (_, _) => { set(c); BuildDesigner(); };
@@ -453,7 +453,7 @@ namespace MKCrosshair
                 }
             };
             // Enter drops focus, which fires LostKeyboardFocus above and so applies the colour.
-            hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) Keyboard_ClearFocus(); };
+            hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) Keyboard.ClearFocus(); };
             panel.Children.Add(hex);
 
             var more = new Button { Content = "More…", Style = (Style)FindResource("Small"), Height = 28, VerticalAlignment = VerticalAlignment.Top };
@@ -472,17 +472,15 @@ namespace MKCrosshair
             return panel;
         }
 
-        private void Keyboard_ClearFocus() => System.Windows.Input.Keyboard.ClearFocus();
-
         /// <summary>A round colour button; the selected one gets a bright ring.</summary>
-        private static ControlTemplate SwatchTemplate(System.Windows.Media.Color c, bool selected)
+        private static ControlTemplate SwatchTemplate(Color c, bool selected)
         {
             var template = new ControlTemplate(typeof(Button));
             var face = new FrameworkElementFactory(typeof(Border));
             face.SetValue(Border.CornerRadiusProperty, new CornerRadius(13));
-            face.SetValue(Border.BackgroundProperty, new System.Windows.Media.SolidColorBrush(c));
+            face.SetValue(Border.BackgroundProperty, new SolidColorBrush(c));
             face.SetValue(Border.BorderThicknessProperty, new Thickness(selected ? 3 : 1));
-            face.SetValue(Border.BorderBrushProperty, selected ? System.Windows.Media.Brushes.White : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(80, 255, 255, 255)));
+            face.SetValue(Border.BorderBrushProperty, selected ? Brushes.White : new SolidColorBrush(Color.FromArgb(80, 255, 255, 255)));
             template.VisualTree = face;
             return template;
         }
@@ -537,13 +535,13 @@ namespace MKCrosshair
 
             foreach (var (exe, name, title, icon, isRunning) in rows)
             {
-                var icon2 = icon != null
-                    ? (FrameworkElement)new System.Windows.Controls.Image { Source = icon, Width = 22, Height = 22, Margin = new Thickness(0, 0, 10, 0) }
+                var iconView = icon != null
+                    ? (FrameworkElement)new Image { Source = icon, Width = 22, Height = 22, Margin = new Thickness(0, 0, 10, 0) }
                     : new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(5), Background = (Brush)FindResource("Panel3"), Margin = new Thickness(0, 0, 10, 0) };
 
-                var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Children =
+                var panel = new StackPanel { Orientation = Orientation.Horizontal, Children =
                 {
-                    icon2,
+                    iconView,
                     new StackPanel {
                         Children =
                         {
@@ -665,11 +663,11 @@ namespace MKCrosshair
                 Reload();
                 Toast($"Imported “{p.Name}”.");
             }
-            catch (Exception exn)
+            catch (Exception ex)
             {
                 // Only an InvalidDataException carries a message meant for the user; any other
                 // failure shows a general message.
-                Toast(exn is InvalidDataException ? exn.Message : "That file couldn't be opened.", true);
+                Toast(ex is InvalidDataException ? ex.Message : "That file couldn't be opened.", true);
             }
         }
 
@@ -678,7 +676,7 @@ namespace MKCrosshair
             var dlg = new SaveFileDialog { Filter = "CALNELIA Crosshair profile (*.mkc)|*.mkc", FileName = SafeName(engine.Profile.Name) + ".mkc", Title = "Export this profile" };
             if (dlg.ShowDialog(this) != true) return;
             try { File.WriteAllText(dlg.FileName, ProfileFormat.Serialize(engine.Profile)); }
-            catch (Exception exn) when (exn is IOException or UnauthorizedAccessException) { Toast("That file couldn't be saved.", true); return; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Toast("That file couldn't be saved.", true); return; }
             Toast("Saved! Send the .mkc file to friends, or upload it to crosshair-share.example.");
         }
 
@@ -757,7 +755,7 @@ namespace MKCrosshair
             SelectSlot(Math.Max(0, Cfg.ActiveSlot - 1));
         }
 
-        private void SlotName_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void SlotName_TextChanged(object sender, TextChangedEventArgs e)
         {
             // The loading flag keeps RefreshEditor's own write to SlotName.Text from being taken
             // as a user edit and saved back.
@@ -829,7 +827,7 @@ namespace MKCrosshair
         private void Nudge_Click(object sender, RoutedEventArgs e)
         {
             // The Tag holds "dx,dy" as set in the XAML, e.g. "0,-1" for up.
-            var parts = ((string)((System.Windows.Controls.Button)sender).Tag).Split(',');
+            var parts = ((string)((Button)sender).Tag).Split(',');
             var step = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 10 : 1;
             // The offsets are clamped to ±2000 px.
             Cfg.OffsetX = Math.Clamp(Cfg.OffsetX + int.Parse(parts[0]) * step, -2000, 2000);
