@@ -191,7 +191,7 @@ internal sealed class KeyboardHook : IDisposable
     /// <summary>
     /// Virtual-key codes currently held; touched only on the hook thread.
     /// </summary>
-    readonly System.Collections.Generic.HashSet<uint> down = new();
+    readonly HashSet<uint> down = new();
 
     public KeyboardHook(Action<string> onKeyName)
     {

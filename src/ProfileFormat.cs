@@ -124,26 +124,26 @@ public static class ProfileFormat
         // their alpha.
         for (int i = 0; i < px.Length; i += 4)
             if (px[i] == 0 && px[i + 1] == 0 && px[i + 2] == 0) px[i + 3] = 0; // black → fully clear
-        return EncodePng(System.Windows.Media.Imaging.BitmapSource.Create(w, h, 96, 96,
+        return EncodePng(BitmapSource.Create(w, h, 96, 96,
             System.Windows.Media.PixelFormats.Bgra32, null, px, stride));
     }
 
-    public static System.Windows.Media.Imaging.BitmapSource DecodePng(string b64)
+    public static BitmapSource DecodePng(string b64)
     {
         using var ms = new MemoryStream(Convert.FromBase64String(b64));
-        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(ms,
-            System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-            System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+        var frame = BitmapDecoder.Create(ms,
+            BitmapCreateOptions.PreservePixelFormat,
+            BitmapCacheOption.OnLoad).Frames[0];
         // Frozen, the bitmap can be used from other threads; OnLoad has already read the stream,
         // so disposing it afterwards is fine.
         frame.Freeze();
         return frame;
     }
 
-    public static string EncodePng(System.Windows.Media.Imaging.BitmapSource bmp)
+    public static string EncodePng(BitmapSource bmp)
     {
-        var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
         using var ms = new MemoryStream();
         enc.Save(ms);
         return Convert.ToBase64String(ms.ToArray());
@@ -152,18 +152,18 @@ public static class ProfileFormat
     /// <summary>
     /// A clone is cleaned so that saving never changes the caller's profile.
     /// </summary>
-    public static string Serialize(Profile p) => System.Text.Json.JsonSerializer.Serialize(Clean(p.Clone()), Json.Options);
+    public static string Serialize(Profile p) => JsonSerializer.Serialize(Clean(p.Clone()), Json.Options);
 
     /// <summary>Turns a user picture (PNG/JPG/BMP/GIF) into a small transparent-capable PNG.</summary>
     public static string PictureToPng(string path)
     {
-        System.Windows.Media.Imaging.BitmapSource src = System.Windows.Media.Imaging.BitmapDecoder.Create(new Uri(path),
-            System.Windows.Media.Imaging.BitmapCreateOptions.None,
-            System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+        BitmapSource src = BitmapDecoder.Create(new Uri(path),
+            BitmapCreateOptions.None,
+            BitmapCacheOption.OnLoad).Frames[0];
         // The longer side is scaled down to 200 pixels and never up, e.g. 800×400 gives k = 0.25
         // and becomes 200×100.
         double k = Math.Min(1.0, 200.0 / Math.Max(src.PixelWidth, src.PixelHeight));
-        if (k < 1) src = new System.Windows.Media.Imaging.TransformedBitmap(src, new System.Windows.Media.ScaleTransform(k, k));
+        if (k < 1) src = new TransformedBitmap(src, new System.Windows.Media.ScaleTransform(k, k));
         return EncodePng(new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0));
     }
 }

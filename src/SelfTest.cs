@@ -198,14 +198,14 @@ internal static class SelfTest
                 dc.DrawImage(bmp, new System.Windows.Rect(i * 140 + 70 - n / 2.0, 210 - n / 2.0, n, n));
             }
         }
-        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(140 * slots.Count, 300, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap(140 * slots.Count, 300, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         rtb.Render(dv);
         Save(rtb, file);
     }
     private static void Snap(System.Windows.Window w, string file)
     {
         var content = (System.Windows.FrameworkElement)w.Content;
-        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         var dv = new System.Windows.Media.DrawingVisual();
         using (var dc = dv.RenderOpen())
         {
@@ -221,14 +221,14 @@ internal static class SelfTest
     {
         // 20 extra pixels each way leave room for drawing past the element's measured size, such
         // as shadows.
-        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)el.ActualWidth + 20, (int)el.ActualHeight + 20, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap((int)el.ActualWidth + 20, (int)el.ActualHeight + 20, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         rtb.Render(el);
         Save(rtb, file);
     }
-    private static void Save(System.Windows.Media.Imaging.BitmapSource b, string file)
+    private static void Save(BitmapSource b, string file)
     {
-        var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(b));
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(b));
         using var fs = File.Create(file);
         enc.Save(fs);
     }
