@@ -62,7 +62,7 @@ internal sealed class Engine : IDisposable
         });
         // The hook runs on its own thread; keys are passed to the UI dispatcher before touching
         // config or the overlay.
-        keys = new KeyboardHook(name => ui.BeginInvoke((Action)(() => OnKey(name))));
+        keys = new KeyboardHook(name => ui.BeginInvoke(() => OnKey(name)));
         fg = Native.GetForegroundWindow();
         fgExe = Processes.ExeOf(fg);
         Redraw();
