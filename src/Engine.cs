@@ -58,7 +58,7 @@ internal sealed class Engine : IDisposable
             fg = h;
             fgExe = Processes.ExeOf(h);
             Update();
-            Changed?.Invoke(); // lets the mini panel vanish with the game
+            Changed?.Invoke(); // lets the main window's status line follow the game
         });
         // The hook runs on its own thread; keys are passed to the UI dispatcher before touching
         // config or the overlay.
